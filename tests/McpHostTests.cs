@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
@@ -50,14 +49,20 @@ public class McpHostTests
                 new SymmetricSecurityKey(Encoding.UTF8.GetBytes(key)), SecurityAlgorithms.HmacSha256)
         });
 
-    private static async Task<WebApplication> Start(string? mcpPath = null)
+    /// <summary>One loopback downstream API for all hosts: it echoes the Authorization it saw.</summary>
+    private static readonly Lazy<Task<WebApplication>> Downstream = new(async () =>
     {
         var downstream = WebApplication.CreateBuilder();
         downstream.WebHost.UseUrls("http://127.0.0.1:0");
         var api = downstream.Build();
         api.MapGet("/echo", (HttpRequest request) => request.Headers.Authorization.ToString());
         await api.StartAsync();
+        return api;
+    });
 
+    private static async Task<WebApplication> Start(string? mcpPath = null)
+    {
+        var api = await Downstream.Value;
         var builder = WebApplication.CreateBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         builder.Configuration.AddInMemoryCollection(new Dictionary<string, string?>
