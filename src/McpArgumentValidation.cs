@@ -1,5 +1,4 @@
 using System;
-using ModelContextProtocol;
 using System.Collections.Generic;
 using System.Text.Json.Nodes;
 using System.Linq;

@@ -1,9 +1,7 @@
 using System.Text;
-using ModelContextProtocol;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Primitives;
 using Sailor.AI.Integration.Contracts.Mutations;
-using Stingray.UserManagement.AspNetCore;
 
 namespace Sailor.AI.Integration.McpHost;
 

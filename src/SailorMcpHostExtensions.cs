@@ -1,19 +1,15 @@
 using ModelContextProtocol.Protocol;
 using System;
 using Stingray.UserManagement.AspNetCore;
-using ModelContextProtocol.Server;
 using System.Net.Http;
-using System.Text.Json;
 using System.Linq;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Console;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using ModelContextProtocol.AspNetCore;
 
 namespace Sailor.AI.Integration.McpHost;
 

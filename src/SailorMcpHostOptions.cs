@@ -1,7 +1,3 @@
-using Stingray.UserManagement.AspNetCore;
-using System.Net.Http;
-using Microsoft.Extensions.DependencyInjection;
-
 namespace Sailor.AI.Integration.McpHost;
 
 /// <summary>
