@@ -65,8 +65,8 @@ public static class McpArgumentValidation
     public static string SafeLiteral(string? value, string argName)
     {
         string v = (value ?? "").Trim();
-        // Trimming happens before the match, so the 1..128 limit applies to the trimmed text; "
-        // AB-1  " returns "AB-1", while null or blank input fails because the pattern needs at
+        // Trimming happens before the match, so the 1..128 limit applies to the trimmed text;
+        // "  AB-1  " returns "AB-1", while null or blank input fails because the pattern needs at
         // least one character.
         if (!SafeTokenPattern.IsMatch(v))
             throw new ArgumentException(
