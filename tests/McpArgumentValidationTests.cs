@@ -1,6 +1,5 @@
 using System;
 using System.Text.Json;
-using Sailor.AI.Integration.McpHost;
 using Xunit;
 
 namespace Sailor.AI.Integration.McpHost.Tests;

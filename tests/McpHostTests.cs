@@ -17,7 +17,6 @@ using Microsoft.IdentityModel.Tokens;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
-using Sailor.AI.Integration.McpHost;
 using Xunit;
 
 namespace Sailor.AI.Integration.McpHost.Tests;
